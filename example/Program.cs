@@ -1,4 +1,5 @@
 // The host: does BepInEx's and the game's part around the plugin.
+using Jotunn.Managers;
 using ObdaVo;
 using UnityEngine;
 
@@ -12,8 +13,16 @@ public static class Host
         return manager;
     }
 
+    // The game makes its prefabs (ZNetScene.Awake), the moment Jotunn hooks.
+    public static void MakePrefabs()
+    {
+        new GameObject("_NetScene").AddComponent<ZNetScene>();
+        PrefabManager.InvokeOnVanillaPrefabsAvailable();
+    }
+
     public static void Main(string[] args)
     {
         LoadPlugin();
+        MakePrefabs();
     }
 }
