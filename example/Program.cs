@@ -20,9 +20,15 @@ public static class Host
         PrefabManager.InvokeOnVanillaPrefabsAvailable();
     }
 
+    // The main menu, then the world, each make an ObjectDB: the moments Jotunn hooks to add its items.
+    public static void OpenMainMenu() => ItemManager.Instance.RegisterCustomData(new GameObject("_GameMain").AddComponent<ObjectDB>(), true);
+    public static void OpenWorld() => ItemManager.Instance.RegisterCustomData(new GameObject("_GameMain").AddComponent<ObjectDB>(), false);
+
     public static void Main(string[] args)
     {
         LoadPlugin();
         MakePrefabs();
+        OpenMainMenu();
+        OpenWorld();
     }
 }

@@ -168,4 +168,24 @@ public class ObjectDB : MonoBehaviour
     public List<Recipe> m_recipes = new List<Recipe>();
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i && i.name == name);
+
+    // The game's items, and its iron armour recipes at the forge.
+    private void Awake()
+    {
+        instance = this;
+        m_items = ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<ItemDrop>()).ToList();
+        var forge = ZNetScene.instance.GetPrefab("forge").GetComponent<CraftingStation>();
+        m_recipes = new[] { "HelmetIron", "ArmorIronChest", "ArmorIronLegs" }.Select(item => new Recipe
+        {
+            name = "Recipe_" + item,
+            m_item = GetItemPrefab(item).GetComponent<ItemDrop>(),
+            m_craftingStation = forge,
+            m_repairStation = forge,
+            m_minStationLevel = 2,
+            m_resources = new[] { Requirement("Iron", 20, 5), Requirement("DeerHide", 2, 1) },
+        }).ToList();
+    }
+
+    private Piece.Requirement Requirement(string item, int amount, int amountPerLevel) =>
+        new Piece.Requirement { m_resItem = GetItemPrefab(item).GetComponent<ItemDrop>(), m_amount = amount, m_amountPerLevel = amountPerLevel };
 }
