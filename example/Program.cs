@@ -1,7 +1,10 @@
 // The host: does BepInEx's and the game's part around the plugin.
+using System;
 using Jotunn.Managers;
 using ObdaVo;
 using UnityEngine;
+using ItemType = ItemDrop.ItemData.ItemType;
+using Object = UnityEngine.Object;
 
 public static class Host
 {
@@ -24,11 +27,36 @@ public static class Host
     public static void OpenMainMenu() => ItemManager.Instance.RegisterCustomData(new GameObject("_GameMain").AddComponent<ObjectDB>(), true);
     public static void OpenWorld() => ItemManager.Instance.RegisterCustomData(new GameObject("_GameMain").AddComponent<ObjectDB>(), false);
 
-    public static void Main(string[] args)
+    // The plugin loaded, then the game up to a world.
+    public static GameObject StartGame()
     {
-        LoadPlugin();
+        var plugin = LoadPlugin();
         MakePrefabs();
         OpenMainMenu();
         OpenWorld();
+        return plugin;
+    }
+
+    // A player spawned in the world with the items put on in their slots, as the game does on equip; then a frame.
+    public static VisEquipment SpawnPlayer(params string[] items)
+    {
+        var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<VisEquipment>();
+        foreach (var item in items)
+        {
+            var type = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType;
+            if (type == ItemType.Helmet) player.SetHelmetItem(item);
+            if (type == ItemType.Chest) player.SetChestItem(item);
+            if (type == ItemType.Legs) player.SetLegItem(item);
+        }
+        player.gameObject.SendMessage("Update");
+        return player;
+    }
+
+    public static void Main(string[] args)
+    {
+        StartGame();
+        var player = SpawnPlayer(args.Length > 0 ? args : new[] { Plugin.HelmId, Plugin.ChestId, Plugin.LegsId });
+        Mesh shown = player.m_bodyModel.sharedMesh, full = player.m_models[0].m_mesh;
+        Console.WriteLine($"Body mesh shown: '{shown.name}' {shown.GetIndexCount(0) / 3} triangles (full body '{full.name}' {full.GetIndexCount(0) / 3})");
     }
 }
