@@ -20,13 +20,17 @@ public class RegisterTests : GameTest
     private static ItemDrop.ItemData.SharedData Shared(string name) => Prefab(name).GetComponent<ItemDrop>().m_itemData.m_shared;
     private static Material Worn(string item) => Prefab(item).transform.Find("attach_skin").GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterial;
 
+    private void StartWithConfig(string config)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+        File.WriteAllText(ConfigPath, config);
+        plugin = Host.StartGame();
+    }
+
     [Fact]
     public void RegistersIronClonesOfTheBronzePiecesWithTheBundleVisuals()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-        File.WriteAllText(ConfigPath, "[Visual]\nAlbedoMultiply = 0.2\n");
-        plugin = Host.LoadPlugin();
-        Host.MakePrefabs();
+        StartWithConfig("[Visual]\nAlbedoMultiply = 0.2\n");
 
         foreach (var (item, bronze, iron) in Pieces)
         {
@@ -53,10 +57,7 @@ public class RegisterTests : GameTest
     [Fact]
     public void WithoutTheVanillaShaderTheBundleMaterialsStay()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-        File.WriteAllText(ConfigPath, "[Visual]\nUseVanillaArmorShader = false\n");
-        plugin = Host.LoadPlugin();
-        Host.MakePrefabs();
+        StartWithConfig("[Visual]\nUseVanillaArmorShader = false\n");
 
         Assert.Equal("ObdaVo_Mat", Worn(Plugin.ChestId).name);
     }

@@ -153,7 +153,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal void Send(string method) =>
             GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
@@ -189,7 +188,7 @@ namespace UnityEngine
             {
                 var s = new Vector3(1f / localScale.x, 1f / localScale.y, 1f / localScale.z);
                 var m = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, s) * Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(localRotation), Vector3.one)
-                        * Matrix4x4.TRS(-1f * localPosition, Quaternion.identity, Vector3.one);
+                        * Matrix4x4.TRS(localPosition * -1f, Quaternion.identity, Vector3.one);
                 return parent ? m * parent.worldToLocalMatrix : m;
             }
         }
