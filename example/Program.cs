@@ -48,9 +48,12 @@ public static class Host
             if (type == ItemType.Chest) player.SetChestItem(item);
             if (type == ItemType.Legs) player.SetLegItem(item);
         }
-        player.gameObject.SendMessage("Update");
+        Frame(player);
         return player;
     }
+
+    // One frame of the player's visuals.
+    public static void Frame(VisEquipment player) => player.gameObject.SendMessage("Update");
 
     public static void Main(string[] args)
     {

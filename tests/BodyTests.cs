@@ -7,7 +7,6 @@ using Object = UnityEngine.Object;
 
 public class BodyTests : GameTest
 {
-    private static void Frame(VisEquipment player) => player.gameObject.SendMessage("Update");
     private static string Shown(VisEquipment player) => $"{player.m_bodyModel.sharedMesh.name} {player.m_bodyModel.sharedMesh.GetIndexCount(0) / 3}";
 
     private static Mesh Unreadable(Mesh mesh)
@@ -26,22 +25,22 @@ public class BodyTests : GameTest
 
         player.SetChestItem(Plugin.ChestId);
         player.SetLegItem(Plugin.LegsId);
-        Frame(player);
-        Frame(player);
+        Host.Frame(player);
+        Host.Frame(player);
         Assert.Equal("body_male_NHVJ_7 0", Shown(player));
 
         player.SetHelmetItem("");
-        Frame(player);
+        Host.Frame(player);
         Assert.Equal("body_male_NHVJ_6 3", Shown(player));
 
         player.SetModel(1);
-        Frame(player);
-        Frame(player);
+        Host.Frame(player);
+        Host.Frame(player);
         Assert.Equal("body_female_NHVJ_6 6", Shown(player));
 
         player.SetChestItem("");
         player.SetLegItem("");
-        Frame(player);
+        Host.Frame(player);
         Assert.Same(player.m_models[1].m_mesh, player.m_bodyModel.sharedMesh);
     }
 
@@ -52,7 +51,7 @@ public class BodyTests : GameTest
         var stand = Host.SpawnPlayer();
         stand.m_isArmorStand = true;
         stand.SetChestItem(Plugin.ChestId);
-        Frame(stand);
+        Host.Frame(stand);
         Assert.Equal("body_male 53", Shown(stand));
 
         Plugin.bodyHiding.Value = false;
@@ -66,15 +65,15 @@ public class BodyTests : GameTest
         var player = Host.SpawnPlayer(Plugin.HelmId);
         var full = player.m_models[0].m_mesh;
         var locked = player.m_bodyModel.sharedMesh = player.m_models[0].m_mesh = Unreadable(full);
-        Frame(player);
+        Host.Frame(player);
         player.SetChestItem(Plugin.ChestId);
-        Frame(player);
+        Host.Frame(player);
         Assert.Same(locked, player.m_bodyModel.sharedMesh);
         Assert.Single(Regex.Matches(Log, "not CPU-readable and does not match the bundled template"));
 
         Plugin.BodyTemplate = Object.Instantiate(full);
         player.m_bodyModel.sharedMesh = player.m_models[0].m_mesh = Unreadable(full);
-        Frame(player);
+        Host.Frame(player);
         Assert.Equal("body_male(Clone)_NHVJ_3 9", Shown(player));
         Assert.Contains("(via bundled template) tris: head=3 torso+arms+hands=41 hips+legs+feet=9", Log);
     }
