@@ -30,9 +30,9 @@ public static class BodyHider
     private const int LEGS = 4;
 
     // item prefab names of the armour pieces
-    private static readonly int HelmHash = "MELBERIOJesterHelm".GetStableHashCode();
-    private static readonly int ChestHash = "ObdaVo".GetStableHashCode();
-    private static readonly int LegsHash = "MELBERIOJesterLegguards".GetStableHashCode();
+    private static readonly int HelmHash = Plugin.HelmId.GetStableHashCode();
+    private static readonly int ChestHash = Plugin.ChestId.GetStableHashCode();
+    private static readonly int LegsHash = Plugin.LegsId.GetStableHashCode();
 
     private static readonly AccessTools.FieldRef<VisEquipment, int> fHelm =
         AccessTools.FieldRefAccess<VisEquipment, int>("m_currentHelmetItemHash");
