@@ -319,8 +319,7 @@ namespace ObdaVo
                 Set(m, "_MetalGloss", Mathf.Clamp01(metalSmooth.Value));     // bronze areas
                 Set(m, "_Glossiness", Mathf.Clamp01(baseSmooth.Value));      // black/leather/purple areas
                 Set(m, "_UseGlossmap", 0f);
-                Color metalTint = Color.white;
-                Set(m, "_MetalColor", metalTint);
+                Set(m, "_MetalColor", Color.white);
                 Set(m, "_EmissionColor", Color.black);
                 if (m.HasProperty("_EmissionMap")) m.SetTexture("_EmissionMap", null);
                 Set(m, "_Hue", 0f);
