@@ -190,8 +190,8 @@ public static class BodyHider
                 int best = 0; float bestW = 0f;
                 foreach (int r in new[] { HEAD, TORSO, LEGS })
                 {
-                    float t0 = vreg[tris[t * 3], Idx(r)] + vreg[tris[t * 3 + 1], Idx(r)] + vreg[tris[t * 3 + 2], Idx(r)];
-                    if (t0 > bestW) { bestW = t0; best = r; }
+                    float regionWeight = vreg[tris[t * 3], Idx(r)] + vreg[tris[t * 3 + 1], Idx(r)] + vreg[tris[t * 3 + 2], Idx(r)];
+                    if (regionWeight > bestW) { bestW = regionWeight; best = r; }
                 }
                 reg[t] = (byte)best;
                 counts[Idx(best)]++;

@@ -244,9 +244,9 @@ namespace ObdaVo
                 Renderer r = old.GetComponentInChildren<Renderer>(true);
                 if (r && r.sharedMaterial && !bronze) bronze = r.sharedMaterial;
                 layer = old.gameObject.layer;
-                MeshFilter mf0 = old.GetComponentInChildren<MeshFilter>(true);
-                if (mf0 && mf0.sharedMesh && !removedVisualBounds.HasValue)
-                    removedVisualBounds = ToSpace(mf0.sharedMesh.bounds, clone.transform.worldToLocalMatrix * mf0.transform.localToWorldMatrix);
+                MeshFilter oldMf = old.GetComponentInChildren<MeshFilter>(true);
+                if (oldMf && oldMf.sharedMesh && !removedVisualBounds.HasValue)
+                    removedVisualBounds = ToSpace(oldMf.sharedMesh.bounds, clone.transform.worldToLocalMatrix * oldMf.transform.localToWorldMatrix);
                 Logger.LogInfo("NHVJ: " + g.Item + ": vanilla '" + old.name + "' activeSelf=" + old.gameObject.activeSelf);
                 Logger.LogInfo("NHVJ: " + g.Item + ": removing vanilla '" + old.name + "' (renderer " + (r ? r.name + " mat " + (r.sharedMaterial ? r.sharedMaterial.name + " [" + r.sharedMaterial.shader.name + "]" : "-") : "-") + ")");
                 DestroyImmediate(old.gameObject);
